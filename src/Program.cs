@@ -78,7 +78,7 @@ namespace IconMake
             var sc = frames.Length;
             var offset = 6 + 16 * sc + 40 * sc;
             for (var i = 0; i <= sc - 1; i++)
-                offset += 4 * (frames[i].Width + 1) * frames[i].Height;
+                offset += 4 * (frames[i].Width + (frames[i].Width + 31) / 32) * frames[i].Height;
             
             byte[] memory = new byte[offset - 0];
             int pos = 0;
@@ -91,7 +91,7 @@ namespace IconMake
             pos += 2;
             for (var i = 0; i <= sc - 1; i++)
             {
-                var img_size = 4 * (frames[i].Width + 1) * frames[i].Height;
+                var img_size = 4 * (frames[i].Width + (frames[i].Width + 31) / 32) * frames[i].Height;
                 memory[pos] = unchecked((byte)frames[i].Width);
                 pos += 1;
                 memory[pos] = unchecked((byte)frames[i].Height);
@@ -145,16 +145,17 @@ namespace IconMake
                     }
                 // Прозрачная маска
                 for (var y = frames[i].Height - 1; y >= 0; y += -1)
-                {
-                    memory[sc_size] = 0;
-                    sc_size += 1;
-                    memory[sc_size] = 0;
-                    sc_size += 1;
-                    memory[sc_size] = 0;
-                    sc_size += 1;
-                    memory[sc_size] = 0;
-                    sc_size += 1;
-                }
+                    for (var k = 0; k <= (frames[i].Width + 31) / 32 - 1; k++)
+                    {
+                        memory[sc_size] = 0;
+                        sc_size += 1;
+                        memory[sc_size] = 0;
+                        sc_size += 1;
+                        memory[sc_size] = 0;
+                        sc_size += 1;
+                        memory[sc_size] = 0;
+                        sc_size += 1;
+                    }
             }
             File.WriteAllBytes(fname, memory);
         }

@@ -59,6 +59,47 @@ public class ProgramTests
 
     static string[] Listed => Program.Sources.Items.Cast<string>().ToArray();
 
+    //Текст сообщения на верху
+    static string Message => (string)Top.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Top);
+
+    //Узор из непрозрачных точек, разный для каждого размера
+    static Bitmap Picture(int width, int height)
+    {
+        var picture = new Bitmap(width, height);
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+                picture.SetPixel(x, y, Color.FromArgb(255, 7 * x % 256, 7 * y % 256, width));
+        return picture;
+    }
+
+    //Кадры иконки, прочитанные из её байтов: 32-битный BMP снизу вверх
+    static Bitmap[] Frames(string ico)
+    {
+        var bytes = File.ReadAllBytes(ico);
+        return Enumerable.Range(0, BitConverter.ToUInt16(bytes, 4)).Select(i =>
+        {
+            var at = BitConverter.ToInt32(bytes, 18 + 16 * i);
+            int width = BitConverter.ToInt32(bytes, at + 4), height = BitConverter.ToInt32(bytes, at + 8) / 2;
+            Assert.Equal(40 + 4 * (width + (width + 31) / 32) * height, BitConverter.ToInt32(bytes, 14 + 16 * i));
+            var frame = new Bitmap(width, height);
+            for (var y = 0; y < height; y++)
+                for (var x = 0; x < width; x++)
+                {
+                    var p = at + 40 + 4 * ((height - 1 - y) * width + x);
+                    frame.SetPixel(x, y, Color.FromArgb(bytes[p + 3], bytes[p + 2], bytes[p + 1], bytes[p]));
+                }
+            return frame;
+        }).ToArray();
+    }
+
+    static void AssertSame(Bitmap expected, Bitmap actual)
+    {
+        Assert.Equal(expected.Size, actual.Size);
+        for (var y = 0; y < expected.Height; y++)
+            for (var x = 0; x < expected.Width; x++)
+                Assert.Equal(expected.GetPixel(x, y).ToArgb(), actual.GetPixel(x, y).ToArgb());
+    }
+
     [Fact]
     public void StartShowsTheWindowWithTheCommandLineFilesListed()
     {
@@ -131,5 +172,57 @@ public class ProgramTests
             Program.ByScaling.PerformClick();
             Assert.Empty(Listed);
         }));
+    }
+
+    [Fact]
+    public void IconHoldsOneFrameForEachListedImage()
+    {
+        File.Delete(In("list.ico"));
+        Picture(48, 48).Save(In("48.png"));
+        Picture(16, 16).Save(In("16.png"));
+        Run(() => Steps(
+            () => { Program.Sources.Items.Clear(); Program.Sources.Items.Add(In("48.png")); Program.Sources.Items.Add(In("16.png")); Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("list.ico"))));
+        var frames = Frames(In("list.ico"));
+        Assert.Equal(2, frames.Length);
+        AssertSame(Picture(48, 48), frames[0]);
+        AssertSame(Picture(16, 16), frames[1]);
+        foreach (var size in new[] { 48, 16 })
+            using (var icon = new Icon(In("list.ico"), size, size))
+                Assert.Equal(size, icon.ToBitmap().Width);
+    }
+
+    [Fact]
+    public void IconHoldsOneFrameForEachCheckedSize()
+    {
+        File.Delete(In("scaled.ico"));
+        Picture(32, 32).Save(In("32.png"));
+        Run(() => Steps(
+            () => { Program.ByScaling.PerformClick(); Program.Sources.Items.Clear(); Program.Sources.Items.Add(In("32.png")); },
+            () => { Program.FrameSize[0].Checked = Program.FrameSize[2].Checked = Program.FrameSize[7].Checked = true; Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("scaled.ico"))));
+        var frames = Frames(In("scaled.ico"));
+        Assert.Equal(new[] { 16, 32, 256 }, frames.Select(f => f.Width));
+        Assert.Equal(new[] { 16, 32, 256 }, frames.Select(f => f.Height));
+        AssertSame(Picture(32, 32), frames[1]);
+    }
+
+    [Fact]
+    public void IconReportsAnEmptyListNoSizeAndAFileThatIsNotAnImage()
+    {
+        File.Delete(In("none.ico"));
+        Picture(16, 16).Save(In("16.png"));
+        File.WriteAllText(In("text.png"), "not an image");
+        Run(() => Steps(
+            () => { Program.Sources.Items.Clear(); Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("none.ico")),
+            () => { Assert.Equal("Not selected image source files.", Message); Top.Close(); },
+            () => { Program.Sources.Items.Add(In("16.png")); Program.ByScaling.PerformClick(); Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("none.ico")),
+            () => { Assert.Equal("Not selected frame sizes.", Message); Top.Close(); },
+            () => { Program.BySources.PerformClick(); Program.Sources.Items.Add(In("text.png")); Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("none.ico")),
+            () => Assert.StartsWith("Load file \"" + In("text.png") + "\" error: ", Message)));
+        Assert.False(File.Exists(In("none.ico")));
     }
 }
