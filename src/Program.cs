@@ -48,7 +48,7 @@ namespace IconMake
             Bitmap result = null;
             try
             {
-                result = new Bitmap(fname);
+                result = new Bitmap(new Bitmap(fname));
             }
             catch (Exception e)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -22,7 +23,8 @@ public class ProgramTests
         {
             domain.DoCallBack(install);
             domain.ExecuteAssemblyByName("IconMake");
-            Assert.Null(domain.GetData("error"));
+            var error = (string)domain.GetData("error");
+            Assert.True(error == null, error);
         }
         finally { AppDomain.Unload(domain); }
     }
@@ -70,6 +72,30 @@ public class ProgramTests
             for (var x = 0; x < width; x++)
                 picture.SetPixel(x, y, Color.FromArgb(255, 7 * x % 256, 7 * y % 256, width));
         return picture;
+    }
+
+    //Красная картинка 32x32 без альфа-канала с чёрным квадратом посередине
+    static Bitmap Keyed()
+    {
+        var picture = new Bitmap(32, 32, PixelFormat.Format24bppRgb);
+        for (var y = 0; y < 32; y++)
+            for (var x = 0; x < 32; x++)
+                picture.SetPixel(x, y, x >= 8 && x < 24 && y >= 8 && y < 24 ? Color.Black : Color.Red);
+        return picture;
+    }
+
+    //Ожидаемый кадр из файла: его точки, чёрные прозрачны, если keyed
+    static Bitmap Expected(string file, bool keyed)
+    {
+        var source = new Bitmap(file);
+        var frame = new Bitmap(source.Width, source.Height);
+        for (var y = 0; y < source.Height; y++)
+            for (var x = 0; x < source.Width; x++)
+            {
+                var color = source.GetPixel(x, y);
+                frame.SetPixel(x, y, keyed && color.ToArgb() == Color.Black.ToArgb() ? Color.FromArgb(0) : color);
+            }
+        return frame;
     }
 
     //Кадры иконки, прочитанные из её байтов: 32-битный BMP снизу вверх
@@ -224,5 +250,43 @@ public class ProgramTests
             () => Answer("Save", In("none.ico")),
             () => Assert.StartsWith("Load file \"" + In("text.png") + "\" error: ", Message)));
         Assert.False(File.Exists(In("none.ico")));
+    }
+
+    [Fact]
+    public void ChosenColourIsTransparentInBothModesOnlyWhenChecked()
+    {
+        foreach (var ico in new[] { "keyed.ico", "scaled-keyed.ico", "plain.ico" })
+            File.Delete(In(ico));
+        Keyed().Save(In("keyed.bmp"), ImageFormat.Bmp);
+        Keyed().Save(In("keyed.png"), ImageFormat.Png);
+        Keyed().Save(In("keyed.gif"), ImageFormat.Gif);
+        Run(() => Steps(
+            () => Raise(Program.ColorSelect, "OnClick", EventArgs.Empty),
+            () =>
+            {
+                Raise(Top.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).First(c =>
+                    c.GetType().GetProperty("InternalColor")?.GetValue(c) is Color color && color.ToArgb() == Color.Black.ToArgb()), "OnClick", EventArgs.Empty);
+                Top.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            },
+            () =>
+            {
+                Assert.Equal("#000000", Program.ColorSelect.Text);
+                Assert.Equal(Color.Black.ToArgb(), Program.ColorSelect.ForeColor.ToArgb());
+                Program.ColorEnable.Checked = true;
+                Program.Sources.Items.Clear();
+                Program.Sources.Items.Add(In("keyed.bmp"));
+                Program.Sources.Items.Add(In("keyed.gif"));
+                Program.MakeIcon.PerformClick();
+            },
+            () => Answer("Save", In("keyed.ico")),
+            () => { Program.ByScaling.PerformClick(); Program.Sources.Items.Add(In("keyed.png")); Program.FrameSize[2].Checked = true; Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("scaled-keyed.ico")),
+            () => { Program.ColorEnable.Checked = false; Program.MakeIcon.PerformClick(); },
+            () => Answer("Save", In("plain.ico"))));
+        var keyed = Frames(In("keyed.ico"));
+        AssertSame(Expected(In("keyed.bmp"), true), keyed[0]);
+        AssertSame(Expected(In("keyed.gif"), true), keyed[1]);
+        AssertSame(Expected(In("keyed.png"), true), Frames(In("scaled-keyed.ico")).Single());
+        AssertSame(Expected(In("keyed.png"), false), Frames(In("plain.ico")).Single());
     }
 }
