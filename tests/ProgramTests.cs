@@ -74,28 +74,14 @@ public class ProgramTests
         return picture;
     }
 
-    //Красная картинка 32x32 без альфа-канала с чёрным квадратом посередине
-    static Bitmap Keyed()
+    //Картинка 32x32 с квадратом цвета square посередине; GIF хранит её цвета точно
+    static Bitmap Keyed(Color square, PixelFormat format = PixelFormat.Format24bppRgb)
     {
-        var picture = new Bitmap(32, 32, PixelFormat.Format24bppRgb);
+        var picture = new Bitmap(32, 32, format);
         for (var y = 0; y < 32; y++)
             for (var x = 0; x < 32; x++)
-                picture.SetPixel(x, y, x >= 8 && x < 24 && y >= 8 && y < 24 ? Color.Black : Color.Red);
+                picture.SetPixel(x, y, x >= 8 && x < 24 && y >= 8 && y < 24 ? square : Color.FromArgb(248, 0, 0));
         return picture;
-    }
-
-    //Ожидаемый кадр из файла: его точки, чёрные прозрачны, если keyed
-    static Bitmap Expected(string file, bool keyed)
-    {
-        var source = new Bitmap(file);
-        var frame = new Bitmap(source.Width, source.Height);
-        for (var y = 0; y < source.Height; y++)
-            for (var x = 0; x < source.Width; x++)
-            {
-                var color = source.GetPixel(x, y);
-                frame.SetPixel(x, y, keyed && color.ToArgb() == Color.Black.ToArgb() ? Color.FromArgb(0) : color);
-            }
-        return frame;
     }
 
     //Кадры иконки, прочитанные из её байтов: 32-битный BMP снизу вверх
@@ -228,8 +214,7 @@ public class ProgramTests
             () => { Program.FrameSize[0].Checked = Program.FrameSize[2].Checked = Program.FrameSize[7].Checked = true; Program.MakeIcon.PerformClick(); },
             () => Answer("Save", In("scaled.ico"))));
         var frames = Frames(In("scaled.ico"));
-        Assert.Equal(new[] { 16, 32, 256 }, frames.Select(f => f.Width));
-        Assert.Equal(new[] { 16, 32, 256 }, frames.Select(f => f.Height));
+        Assert.Equal(new[] { 16, 32, 256 }.Select(size => new Size(size, size)), frames.Select(f => f.Size));
         AssertSame(Picture(32, 32), frames[1]);
     }
 
@@ -257,9 +242,9 @@ public class ProgramTests
     {
         foreach (var ico in new[] { "keyed.ico", "scaled-keyed.ico", "plain.ico" })
             File.Delete(In(ico));
-        Keyed().Save(In("keyed.bmp"), ImageFormat.Bmp);
-        Keyed().Save(In("keyed.png"), ImageFormat.Png);
-        Keyed().Save(In("keyed.gif"), ImageFormat.Gif);
+        Keyed(Color.Black).Save(In("keyed.bmp"), ImageFormat.Bmp);
+        Keyed(Color.Black).Save(In("keyed.png"), ImageFormat.Png);
+        Keyed(Color.Black).Save(In("keyed.gif"), ImageFormat.Gif);
         Run(() => Steps(
             () => Raise(Program.ColorSelect, "OnClick", EventArgs.Empty),
             () =>
@@ -283,10 +268,8 @@ public class ProgramTests
             () => Answer("Save", In("scaled-keyed.ico")),
             () => { Program.ColorEnable.Checked = false; Program.MakeIcon.PerformClick(); },
             () => Answer("Save", In("plain.ico"))));
-        var keyed = Frames(In("keyed.ico"));
-        AssertSame(Expected(In("keyed.bmp"), true), keyed[0]);
-        AssertSame(Expected(In("keyed.gif"), true), keyed[1]);
-        AssertSame(Expected(In("keyed.png"), true), Frames(In("scaled-keyed.ico")).Single());
-        AssertSame(Expected(In("keyed.png"), false), Frames(In("plain.ico")).Single());
+        foreach (var frame in Frames(In("keyed.ico")).Concat(Frames(In("scaled-keyed.ico"))))
+            AssertSame(Keyed(Color.FromArgb(0), PixelFormat.Format32bppArgb), frame);
+        AssertSame(Keyed(Color.Black), Frames(In("plain.ico")).Single());
     }
 }
