@@ -34,7 +34,7 @@ namespace IconMake
             InitSystem();
             InitFields();
             RunMainForm();
-            PABCSystem_implementation______.PABCSystem_implementation______.dp();
+            PABCSystem_implementation______.PABCSystem_implementation______.FinalizeModule();
         }
         
         
@@ -393,9 +393,9 @@ namespace IconMake
                 
                 PABCSystem.PABCSystem.__CONFIG__.Add("full_locale", "ru-RU");
                 
-                PABCSystem_implementation______.PABCSystem_implementation______.dn();
+                PABCSystem_implementation______.PABCSystem_implementation______.InitModule();
                 
-                PABCExtensions_implementation______.PABCExtensions_implementation______.eu();
+                PABCExtensions_implementation______.PABCExtensions_implementation______.InitModule();
             }
             
         }

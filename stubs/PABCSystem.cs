@@ -19,7 +19,7 @@ namespace PABCSystem_implementation______
     public static class PABCSystem_implementation______
     {
         //Запуск системного модуля: язык из настроек
-        public static void dn()
+        public static void InitModule()
         {
             object locale;
             if (PABCSystem.PABCSystem.__CONFIG__.TryGetValue("full_locale", out locale))
@@ -27,7 +27,7 @@ namespace PABCSystem_implementation______
         }
 
         //Завершение системного модуля: сброс вывода
-        public static void dp()
+        public static void FinalizeModule()
         {
             Console.Out.Flush();
         }
@@ -39,6 +39,6 @@ namespace PABCExtensions_implementation______
     public static class PABCExtensions_implementation______
     {
         //Запуск модуля расширений: ему нечего готовить
-        public static void eu() {}
+        public static void InitModule() {}
     }
 }
