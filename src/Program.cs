@@ -80,7 +80,7 @@ namespace IconMake
             for (var i = 0; i <= sc - 1; i++)
                 offset += 4 * (frames[i].Width + (frames[i].Width + 31) / 32) * frames[i].Height;
             
-            byte[] memory = new byte[offset - 0];
+            byte[] memory = new byte[offset];
             int pos = 0;
             int sc_size = 6 + 16 * sc;
             Array.Copy(BitConverter.GetBytes(0), 0, memory, pos, 4);
@@ -92,9 +92,9 @@ namespace IconMake
             for (var i = 0; i <= sc - 1; i++)
             {
                 var img_size = 4 * (frames[i].Width + (frames[i].Width + 31) / 32) * frames[i].Height;
-                memory[pos] = unchecked((byte)frames[i].Width);
+                memory[pos] = (byte)frames[i].Width;
                 pos += 1;
-                memory[pos] = unchecked((byte)frames[i].Height);
+                memory[pos] = (byte)frames[i].Height;
                 pos += 1;
                 memory[pos] = 0;
                 pos += 1;
@@ -114,9 +114,9 @@ namespace IconMake
                 sc_size += 4;
                 Array.Copy(BitConverter.GetBytes(2 * frames[i].Height), 0, memory, sc_size, 4);
                 sc_size += 4;
-                Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(1)), 0, memory, sc_size, 2);
+                Array.Copy(BitConverter.GetBytes(1), 0, memory, sc_size, 2);
                 sc_size += 2;
-                Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(32)), 0, memory, sc_size, 2);
+                Array.Copy(BitConverter.GetBytes(32), 0, memory, sc_size, 2);
                 sc_size += 2;
                 Array.Copy(BitConverter.GetBytes(0), 0, memory, sc_size, 4);
                 sc_size += 4;
@@ -130,7 +130,7 @@ namespace IconMake
                 sc_size += 4;
                 Array.Copy(BitConverter.GetBytes(0), 0, memory, sc_size, 4);
                 sc_size += 4;
-                for (var y = frames[i].Height - 1; y >= 0; y += -1)
+                for (var y = frames[i].Height - 1; y >= 0; y--)
                     for (var x = 0; x <= frames[i].Width - 1; x++)
                     {
                         var clr = frames[i].GetPixel(x, y);
@@ -144,7 +144,7 @@ namespace IconMake
                         sc_size += 1;
                     }
                 // Прозрачная маска
-                for (var y = frames[i].Height - 1; y >= 0; y += -1)
+                for (var y = frames[i].Height - 1; y >= 0; y--)
                     for (var k = 0; k <= (frames[i].Width + 31) / 32 - 1; k++)
                     {
                         memory[sc_size] = 0;
