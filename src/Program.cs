@@ -52,7 +52,7 @@ namespace IconMake
             }
             catch (Exception e)
             {
-                MessageBox.Show("Load file \"" + $"{fname}" + "\" error: " + $"{e.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show($"Load file \"{fname}\" error: {e.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return result;
         }
@@ -185,7 +185,7 @@ namespace IconMake
             if (color_dlg.ShowDialog() == DialogResult.OK)
             {
                 ColorSelect.ForeColor = Color.FromArgb(255, color_dlg.Color.R, color_dlg.Color.G, color_dlg.Color.B);
-                ColorSelect.Text = "#" + $"{color_dlg.Color.R:X2}" + $"{color_dlg.Color.G:X2}" + $"{color_dlg.Color.B:X2}";
+                ColorSelect.Text = $"#{color_dlg.Color.R:X2}{color_dlg.Color.G:X2}{color_dlg.Color.B:X2}";
             }
         }
         
@@ -214,7 +214,7 @@ namespace IconMake
             SaveFileDialog file = new SaveFileDialog();
             file.Title = "Select destination file";
             file.Filter = "Windows Icon (*.ico)|*.ico";
-            Bitmap[] frames = default(Bitmap[]);
+            Bitmap[] frames = null;
             if (file.ShowDialog() == DialogResult.OK)
             {
                 if (Sources.Items.Count > 0)
@@ -224,7 +224,7 @@ namespace IconMake
                         frames = new Bitmap[Sources.Items.Count];
                         for (var i = 0; i <= Sources.Items.Count - 1; i++)
                         {
-                            frames[i] = ImageLoad(Sources.Items[i] + "");
+                            frames[i] = ImageLoad(Sources.Items[i].ToString());
                             if (frames[i] == null) return;
                         }
                         if (ColorEnable.Checked)
@@ -233,20 +233,18 @@ namespace IconMake
                     }
                     else
                     {
-                        var img = ImageLoad(Sources.Items[0] + "");
+                        var img = ImageLoad(Sources.Items[0].ToString());
                         if (img == null) return;
                         if (ColorEnable.Checked) DoTransparent(img, ColorSelect.ForeColor);
-                        var sc = Convert.ToInt32(
-                        FrameSize.Sum(a => { return ((a.Checked) ? 1 : 0); })
-                        );
+                        var sc = FrameSize.Sum(a => a.Checked ? 1 : 0);
                         if (sc > 0)
                         {
                             var j = 0;
                             frames = new Bitmap[sc];
-                            for (var i = 0; i <= 7; i++)
+                            for (var i = 0; i <= FrameSize.Length - 1; i++)
                                 if (FrameSize[i].Checked)
                                 {
-                                    var sz = ((int)(FrameSize[i].Tag));
+                                    var sz = (int)FrameSize[i].Tag;
                                     frames[j] = (sz == img.Width) ? (Bitmap)img.Clone() : ImageScale(img, sz);
                                     j++;
                                 }
@@ -330,7 +328,7 @@ namespace IconMake
             FrameSizeBox.Location = new Point(20, 55);
             FrameSizeBox.Enabled = false;
             SettingsBox.Controls.Add(FrameSizeBox);
-            for (var i = 0; i <= 7; i++)
+            for (var i = 0; i <= FrameSize.Length - 1; i++)
             {
                 FrameSize[i] = new CheckBox();
                 FrameSize[i].Size = new Size(70, 15);
