@@ -286,13 +286,13 @@ namespace IconMake
             MainForm = new Form();
             MainForm.Size = new Size(510, 260);
             MainForm.MinimumSize = new Size(510, 260);
-            MainForm.Icon = new Icon(System.Reflection.Assembly.GetEntryAssembly().GetManifestResourceStream("icon.ico"));
+            MainForm.Icon = new Icon(Assembly.GetEntryAssembly().GetManifestResourceStream("icon.ico"));
             MainForm.StartPosition = FormStartPosition.CenterScreen;
             MainForm.Text = "IconMake";
             ContextMenuStrip sources_menu = new ContextMenuStrip();
             ToolStripMenuItem c_menu = new ToolStripMenuItem();
             c_menu.Text = "Clear";
-            c_menu.Image = Image.FromStream(System.Reflection.Assembly.GetEntryAssembly().GetManifestResourceStream("clear.png"));
+            c_menu.Image = Image.FromStream(Assembly.GetEntryAssembly().GetManifestResourceStream("clear.png"));
             c_menu.Click += new EventHandler(ClearSourcesClick);
             sources_menu.Items.Add(c_menu);
             Sources = new ListBox();
@@ -360,7 +360,7 @@ namespace IconMake
             AddSource.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             AddSource.Text = "  Source";
             AddSource.ImageAlign = ContentAlignment.MiddleLeft;
-            AddSource.Image = Image.FromStream(System.Reflection.Assembly.GetEntryAssembly().GetManifestResourceStream("add.png"));
+            AddSource.Image = Image.FromStream(Assembly.GetEntryAssembly().GetManifestResourceStream("add.png"));
             AddSource.Click += new EventHandler(AddSourceClick);
             MainForm.Controls.Add(AddSource);
             MakeIcon = new Button();
@@ -369,7 +369,7 @@ namespace IconMake
             MakeIcon.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             MakeIcon.Text = "  Icon";
             MakeIcon.ImageAlign = ContentAlignment.MiddleLeft;
-            MakeIcon.Image = Image.FromStream(System.Reflection.Assembly.GetEntryAssembly().GetManifestResourceStream("compile.png"));
+            MakeIcon.Image = Image.FromStream(Assembly.GetEntryAssembly().GetManifestResourceStream("compile.png"));
             MakeIcon.Click += new EventHandler(MakeIconClick);
             MainForm.Controls.Add(MakeIcon);
             var CMDL_PARAMS = Environment.GetCommandLineArgs();
